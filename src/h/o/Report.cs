@@ -8,8 +8,6 @@ using Microsoft.FSharp.Control;
 using Microsoft.FSharp.Core;
 using Microsoft.Win32;
 using Microsoft.FSharp.Collections;
-using UtilFS.Benchmark;
-using UtilFS;
 using Microsoft.FSharp.Reflection;
 using Microsoft.Data.Sqlite;
 using Dapper;
@@ -18,7 +16,6 @@ using System.CodeDom.Compiler;
 using System.Runtime.CompilerServices;
 using Newtonsoft.Json;
 using System.Windows;
-using System.Windows.Controls;
 using Microsoft.FSharp.Core;
 
 namespace h.o {
