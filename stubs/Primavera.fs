@@ -125,14 +125,12 @@ module XerParser =
             if not (lines.[0].StartsWith "ERMHDR") then raise (XerError "no ERMHDR line")
             let starts = [| for i in 0 .. lines.Length - 1 do if lines.[i].StartsWith "%T" then yield i |]
             let tables =
-                starts
+                (Array.zip starts (Array.append starts.[1..] [| lines.Length |]))
                     .AsParallel()
                     .WithDegreeOfParallelism(max 1 maxDegreeOfParallelism)
-                    .Select(fun start -> lines.[start].Split('\t').[1].Trim(), start)
-                    .Where(fun (name, _) -> not (skippedTables.Contains name))
-                    .Select(fun (name, start) ->
-                        let body = lines.[start + 1 ..] |> Array.takeWhile (fun l -> not (l.StartsWith "%T" || l.StartsWith "%E"))
-                        name, readRows body)
+                    .Select(fun (start, next) -> lines.[start].Split('\t').[1].Trim(), start, next)
+                    .Where(fun (name, _, _) -> not (skippedTables.Contains name))
+                    .Select(fun (name, start, next) -> name, readRows lines.[start + 1 .. next - 1])
                     .ToDictionary(fst, snd)
             let tasks =
                 match tables.TryGetValue "TASK" with
