@@ -40,31 +40,25 @@ namespace Da
                     // roughly ±510 years) or the high bits are lost; negative offsets keep their
                     // sign. For example, 60 minutes after the base date gives 60 << 3 = 480, plus
                     // 3 is 483.
-                    var num = (int)(constraint.Item - baseDate).TotalMinutes << 3;
-                    return num + 3;
+                    return ((int)(constraint.Item - baseDate).TotalMinutes << 3) + 3;
                 case ActivityConstraint.FinishOn constraint:
-                    var num1 = (int)((constraint).Item - baseDate).TotalMinutes << 3;
-                    return num1 + 4;
+                    return ((int)(constraint.Item - baseDate).TotalMinutes << 3) + 4;
                 case ActivityConstraint.MandatoryStart constraint:
-                    var num2 = (int)(constraint.Item - baseDate).TotalMinutes << 3;
-                    return num2 + 1;
+                    return ((int)(constraint.Item - baseDate).TotalMinutes << 3) + 1;
                 case ActivityConstraint.MandatoryFinish constraint:
-                    var num3 = (int)(constraint.Item - baseDate).TotalMinutes << 3;
-                    return num3 + 2;
+                    return ((int)(constraint.Item - baseDate).TotalMinutes << 3) + 2;
                 case ActivityConstraint.EarlyDate constraint:
                     switch (constraint.Item.Item1)
                     {
                         case EarlyDateConstraint.FinishOnOrAfter dateConstraint:
-                            var num4 = (int)(dateConstraint.Item - baseDate).TotalMinutes << 3;
-                            return num4 + 4;
+                            return ((int)(dateConstraint.Item - baseDate).TotalMinutes << 3) + 4;
                         default:
                             // Any early date constraint other than FinishOnOrAfter is cast to
                             // StartOnOrAfter; a further case would throw InvalidCastException
                             // here.
-                            var dateConstraint2 = (EarlyDateConstraint.StartOnOrAfter)constraint.Item.Item1;
-                            var num5 = (int)(dateConstraint2.Item - baseDate).TotalMinutes << 3;
-                            return num5 + 3;
-                    };
+                            var startOnOrAfter = (EarlyDateConstraint.StartOnOrAfter)constraint.Item.Item1;
+                            return ((int)(startOnOrAfter.Item - baseDate).TotalMinutes << 3) + 3;
+                    }
                 case ActivityConstraint.LateDate constraint:
                     switch (constraint.Item.Item2)
                     {
@@ -74,19 +68,17 @@ namespace Da
                             switch (eDC.Value)
                             {
                                 case EarlyDateConstraint.FinishOnOrAfter dateConstraint:
-                                    var num6 = (int)(dateConstraint.Item - baseDate).TotalMinutes << 3;
-                                    return num6 + 4;
+                                    return ((int)(dateConstraint.Item - baseDate).TotalMinutes << 3) + 4;
                                 default:
-                                    var dateConstraint2 = (EarlyDateConstraint.StartOnOrAfter)constraint.Item.Item2.Value;
-                                    var num7 = (int)(dateConstraint2.Item - baseDate).TotalMinutes << 3;
-                                    return num7 + 3;
-                            };
+                                    var startOnOrAfter = (EarlyDateConstraint.StartOnOrAfter)constraint.Item.Item2.Value;
+                                    return ((int)(startOnOrAfter.Item - baseDate).TotalMinutes << 3) + 3;
+                            }
                         default:
                             return 0; // no early date constraint, so no early date to write
                     }
                 default:
                     // no constraint is stored as 000, the remaining constraint type as 101
-                    return activityConstraint.Tag == 7 ? 5 : 0;
+                    return activityConstraint.Tag == ActivityConstraint.Tags.AsLateAsPossible ? 5 : 0;
             }
         }
 
@@ -98,12 +90,10 @@ namespace Da
             // Casting a TotalMinutes value outside the int range does not give a usable offset.
             if (activity.ActualStart.IsSome) {
                 if (activity.ActualFinish.IsNone) {
-                    var num = (int)(activity.ActualStart.Value - baseDate).TotalMinutes;
-                    return (num, int.MaxValue);
+                    return ((int)(activity.ActualStart.Value - baseDate).TotalMinutes, int.MaxValue);
                 }
-                var num1 = (int)(activity.ActualStart.Value - baseDate).TotalMinutes;
-                var num2 = (int)(activity.ActualFinish.Value - baseDate).TotalMinutes;
-                return (num1, num2);
+                return ((int)(activity.ActualStart.Value - baseDate).TotalMinutes,
+                    (int)(activity.ActualFinish.Value - baseDate).TotalMinutes);
             }
             // A finish without a start breaks the rule that an activity must start before it can
             // finish, so such input throws rather than being encoded.
