@@ -151,7 +151,6 @@ namespace Da
             var stack = new Stack<int>();
 
             var visited = new TypedIndexArray<VisitState>(new VisitState[schedule.Activities.rawArrayUnsafe.Length]);
-            stack.Clear();
             System.Array.Fill(visited.rawArrayUnsafe, VisitState.NotVisited);
 
             try
@@ -217,12 +216,12 @@ namespace Da
                                             // found a cycle
                                             var data = new List<Activity>();
                                             data.Add(schedule.Activities.rawArrayUnsafe[dep.PredActId]);
-                                            var foundLoopStart = true;
+                                            var searchingForLoopStart = true;
                                             // Pops the stack down to the activity that closed the
                                             // loop. Only entries still Visiting, which lie on the
                                             // current search path, are collected. Pushed but
                                             // unexpanded siblings are skipped.
-                                            while (stack.Count > 0 && foundLoopStart)
+                                            while (stack.Count > 0 && searchingForLoopStart)
                                             {
                                                 var nextId = stack.Pop();
                                                 switch (visited.rawArrayUnsafe[nextId])
@@ -233,7 +232,7 @@ namespace Da
                                                     default:
                                                         break;
                                                 }
-                                                foundLoopStart = nextId != dep.PredActId;
+                                                searchingForLoopStart = nextId != dep.PredActId;
                                             }
                                             // The exception ends both nested loops at once; the
                                             // catch below turns it into the returned ValueSome.
