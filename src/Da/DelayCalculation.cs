@@ -278,7 +278,7 @@ namespace Da
             // Each file is read once even if several snapshots share it. Its length and last write
             // time go into the cache id together with the cutoff.
             var distinctFilePaths = snapshots.Select(p => p.file).Distinct();
-            var fps_map_task =
+            var fileStatsByPath =
                 distinctFilePaths.AsParallel().Select(filePath =>
                 {
                     var bytes = File.ReadAllBytes(filePath);
@@ -293,7 +293,7 @@ namespace Da
             stopWatch.Restart();
             var snapshotsWithCacheIds = snapshots.Select(snapshot =>
             {
-                var (_, lastWriteTime, bytesLen) = fps_map_task[snapshot.file];
+                var (_, lastWriteTime, bytesLen) = fileStatsByPath[snapshot.file];
 
                 return (cacheId: cacheId(lastWriteTime, snapshot.cutoff, bytesLen), snapshot);
             }).ToArray();
@@ -314,8 +314,7 @@ namespace Da
                     .Select(snapshot =>
                     {
                         var fp = snapshot.snapshot.file;
-                        var fps = fps_map_task[fp];
-                        var bytes = fps.Item1;
+                        var bytes = fileStatsByPath[fp].bytes;
                         var cacheId = snapshot.cacheId;
 
                         var stopWatch1 = Stopwatch.StartNew();
@@ -337,15 +336,15 @@ namespace Da
                         {
                             var stopWatch2 = Stopwatch.StartNew();
 
-                            using var memoryMappedFile0 =
+                            using var memoryMappedFile =
                                 MemoryMappedFile.CreateFromFile(fp, FileMode.Open, null, 0, MemoryMappedFileAccess.Read);
-                            using var viewAccessor0 = memoryMappedFile0.CreateViewAccessor(0, 0, MemoryMappedFileAccess.Read);
+                            using var viewAccessor = memoryMappedFile.CreateViewAccessor(0, 0, MemoryMappedFileAccess.Read);
                             // Reads bytes.Length characters from the mapped view. If the file
                             // changes on disk after ReadAllBytes, the length can differ.
-                            var view0 = viewAccessor0.readString(bytes.Length);
+                            var fileText = viewAccessor.readString(bytes.Length);
 
                             var parseResult = XerParser.parse(
-                                view0,
+                                fileText,
                                 4,
                                 ImmutableHashSet<string>.Empty,
                                 hydrateSortedValues: parseOptions.hydrateSortedValues,
