@@ -1,22 +1,6 @@
 using System;
-using System.CodeDom.Compiler;
-using System.Collections.Immutable;
 using System.Diagnostics;
-using System.Diagnostics.CodeAnalysis;
 using Da.Shared;
-using Microsoft.FSharp.Control;
-using Microsoft.FSharp.Core;
-using Microsoft.Win32;
-using Microsoft.FSharp.Collections;
-using Microsoft.FSharp.Reflection;
-using Microsoft.Data.Sqlite;
-using Dapper;
-using System.Diagnostics;
-using System.CodeDom.Compiler;
-using System.Runtime.CompilerServices;
-using Newtonsoft.Json;
-using System.Windows;
-using Microsoft.FSharp.Core;
 
 namespace h.o {
     /// <summary>
